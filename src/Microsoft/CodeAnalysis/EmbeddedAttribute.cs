@@ -1,0 +1,10 @@
+using System;
+
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>Embedded attribute</summary>
+    [global::System.AttributeUsage(
+        AttributeTargets.Assembly | AttributeTargets.Module | AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.Delegate,
+        AllowMultiple = false, Inherited = false)]
+    internal sealed class EmbeddedAttribute : Attribute { }
+}

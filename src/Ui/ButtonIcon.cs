@@ -1,0 +1,12 @@
+namespace MathFunctionPlotter.Ui
+{
+    /// <summary>
+    /// Values are fixed so stored or compared numbers stay stable.
+    /// </summary>
+    public enum ButtonIcon
+    {
+        None = 0,
+        List = 1,
+        ArrowRight = 2
+    }
+}
