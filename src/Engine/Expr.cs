@@ -66,6 +66,8 @@ namespace MathFunctionPlotter.Engine
             Rational r; if (Rational.TryFromDouble(value, out r)) Exact = r;
         }
 
+        public NumExpr(double value, Rational exact) : this(value, exact, null) { }
+
         public NumExpr(double value, Rational exact, string display)
         {
             Value = value;

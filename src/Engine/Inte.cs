@@ -306,7 +306,7 @@ namespace MathFunctionPlotter.Engine
                         Expr arg = bc.Args[0];
                         Expr supplement = Simp.Simplify(E.Sub(NumExpr.One, E.Pow(E.Call(cofunction, arg), NumExpr.Two)));
                         Expr remainder = new NumExpr((power - 1) / 2);
-                        return Simp.Simplify(E.Mul(new CallExpr(bc.Name, arg), E.Pow(supplement, remainder)));
+                        return Simp.Simplify(E.Mul(E.Call(bc.Name, arg), E.Pow(supplement, remainder)));
                     }
                 }
             }

@@ -123,7 +123,7 @@ namespace MathFunctionPlotter.Engine
 
         public static Expr ApplyAngleMode(Expr e, AngleMode mode)
         {
-            if (mode == AngleMode.Radians) return e;
+            if (mode == AngleMode.Radian) return e;
             // Only degree mode rewrites the tree. Radians return the same instance untouched.
             return DegRewrite.Rewrite(e);
         }
