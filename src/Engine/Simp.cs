@@ -467,7 +467,7 @@ namespace MathFunctionPlotter.Engine
             if (name == "exp" && args.Length == 1)
             {
                 NumExpr en1 = args[0] as NumExpr;
-                if (en1 != null && en1.Display == "e") return E.Pow(new NumExpr(Math.E, null, "e"), NumExpr.One);
+                if (en1 != null && en1.Display == "e") return E.Pow(new NumExpr(Math.E, null, "e"), en1);
             }
             if (name == "sqrt" && args.Length == 1)
             {
