@@ -148,10 +148,9 @@ namespace MathFunctionPlotter.Engine
                 case "acos": return E.Neg(E.Mul(new[] { du, E.Pow(E.Sub(NumExpr.One, E.Pow(u, NumExpr.Two)), new NumExpr(-0.5)) }));
                 case "atan": return E.Mul(new[] { du, E.Pow(E.Add(new[] { NumExpr.One, E.Pow(u, NumExpr.Two) }), NumExpr.NegOne) });
                 case "acot": return E.Neg(E.Mul(new[] { du, E.Pow(E.Add(new[] { NumExpr.One, E.Pow(u, NumExpr.Two) }), NumExpr.NegOne) }));
-                // Written as u'·|u|·(u²-1)^-1/2, which equals u'/(|u|·sqrt(u²-1)) because
-                // |u|/(u²-1) = 1/|u|·|u|²/(u²-1).
-                case "asec": return E.Mul(new[] { du, E.Call("abs", new[] { u }), E.Pow(E.Sub(E.Pow(u, NumExpr.Two), NumExpr.One), new NumExpr(-0.5)) });
-                case "acsc": return E.Neg(E.Mul(new[] { du, E.Call("abs", new[] { u }), E.Pow(E.Sub(E.Pow(u, NumExpr.Two), NumExpr.One), new NumExpr(-0.5)) }));
+                // Written as u'·|u|^-1·(u²-1)^-1/2, that is u'/(|u|·sqrt(u²-1)).
+                case "asec": return E.Mul(new[] { du, E.Pow(E.Call("abs", new[] { u }), NumExpr.NegOne), E.Pow(E.Sub(E.Pow(u, NumExpr.Two), NumExpr.One), new NumExpr(-0.5)) });
+                case "acsc": return E.Neg(E.Mul(new[] { du, E.Pow(E.Call("abs", new[] { u }), NumExpr.NegOne), E.Pow(E.Sub(E.Pow(u, NumExpr.Two), NumExpr.One), new NumExpr(-0.5)) }));
                 case "sinh": return E.Mul(new[] { E.Call("cosh", new[] { u }), du });
                 case "cosh": return E.Mul(new[] { E.Call("sinh", new[] { u }), du });
                 case "tanh": return E.Mul(new[] { E.Sub(NumExpr.One, E.Pow(E.Call("tanh", new[] { u }), NumExpr.Two)), du });
