@@ -33,6 +33,12 @@ namespace MathFunctionPlotter.Engine
             if (e is AddExpr) return AddLevel;
             if (e is MulExpr) return MulLevel;
             if (e is PowExpr) return PowLevel;
+            // A number that prints as a fraction, such as 1/2 or the degree factor pi/180, binds
+            // like a product, so as a base it reads (pi/180)^-1 and not pi/(180^-1).
+            var num = e as NumExpr;
+            var text = new StringBuilder();
+            if (num != null) WriteNumber(text, num);
+            if (text.ToString().IndexOf('/') >= 0) return MulLevel;
             return AtomLevel;
         }
 
