@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using MathFunctionPlotter.Ui;
 using Xunit;
 
@@ -9,6 +10,36 @@ namespace MathFunctionPlotter.Tests
 {
     public class WindowTests
     {
+        private static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T) form.Controls.Find(name, true)[0];
+        }
+
+        private static string Plot(Form form, string equation, string xMin, string xMax, string step)
+        {
+            Find<TextBox>(form, "equationBox").Text = equation;
+            Find<TextBox>(form, "xMinBox").Text = xMin;
+            Find<TextBox>(form, "xMaxBox").Text = xMax;
+            Find<TextBox>(form, "stepBox").Text = step;
+            Find<Button>(form, "plotButton").PerformClick();
+            return Find<Label>(form, "statusLabel").Text;
+        }
+
+        [Theory]
+        [InlineData("x^2", "0", "2", "0.1", "Integral from 0 to 2: 2.6667")]
+        [InlineData("", "0", "2", "0.1", "The formula is empty.")]
+        [InlineData("x^2", "2", "2", "0.1", "XMin must be less than XMax.")]
+        [InlineData("x^2", "0", "2", "0", "Step must be greater than 0.")]
+        [InlineData("x^2", "0", "two", "0.1", "XMax must be a number.")]
+        public void PlotShowsTheIntegralOrWhatIsWrong(string equation, string xMin, string xMax, string step, string status)
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Assert.Equal(status, Plot(form, equation, xMin, xMax, step));
+            }
+        }
+
         [Fact]
         public void ToggleSwitchesThemeAndTheWindowFollows()
         {
