@@ -20,7 +20,9 @@ namespace MathFunctionPlotter
         private readonly ThemeToggle _toggle;
         private readonly FlowLayoutPanel _inputs;
         private readonly TextBox _equation, _xMin, _xMax, _step;
-        private readonly ComboBox _angleMode;
+        private readonly ComboBox _angleMode, _presets;
+        private readonly NumericUpDown _order;
+        private readonly TextBox _result;
         private readonly Label _status;
         private readonly PlotArea _plot;
 
@@ -63,6 +65,21 @@ namespace MathFunctionPlotter
             plotButton.Click += (s, e) => Plot();
             // Enter in the equation box, or in any other field, plots.
             AcceptButton = plotButton;
+
+            _order = AddInput("Order", new NumericUpDown { Name = "orderBox", Minimum = 1, Maximum = 8, Value = 1, Width = 45 });
+            Button derivative = AddInput(null, new Button { Name = "derivativeButton", Text = "Derivative", AutoSize = true });
+            derivative.Click += (s, e) => ShowCalculus(Cas.Derivative(_equation.Text, Mode, (int) _order.Value));
+            Button antiderivative = AddInput(null, new Button { Name = "antiderivativeButton", Text = "Antiderivative", AutoSize = true });
+            antiderivative.Click += (s, e) => ShowCalculus(Cas.Antiderivative(_equation.Text, Mode, (int) _order.Value));
+            _result = AddInput(null, new TextBox { Name = "resultBox", ReadOnly = true, Width = 320 });
+
+            Button savePreset = AddInput(null, new Button { Name = "savePresetButton", Text = "Save preset", AutoSize = true });
+            savePreset.Click += (s, e) => SavePreset();
+            _presets = AddInput("Presets", new ComboBox { Name = "presetBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 });
+            // The drop-down lists PresetLibrary.Items in order, so an index picks the same preset
+            // in both.
+            foreach (EquationPreset preset in PresetLibrary.Items) _presets.Items.Add(Describe(preset));
+            _presets.SelectedIndexChanged += (s, e) => LoadPreset();
 
             _status = new Label { Name = "statusLabel", Dock = DockStyle.Top, Height = 24, Padding = new Padding(8, 4, 8, 0), AutoEllipsis = true };
 
@@ -130,6 +147,34 @@ namespace MathFunctionPlotter
         private static string Number(double value)
         {
             return value.ToString("G5", CultureInfo.InvariantCulture);
+        }
+
+        private void ShowCalculus(CalculusOutcome outcome)
+        {
+            _result.Text = outcome.Error ?? outcome.Formula;
+        }
+
+        private static string Describe(EquationPreset preset)
+        {
+            return preset.Equation + "   [" + preset.XMin + ", " + preset.XMax + "] step " + preset.Step;
+        }
+
+        private void SavePreset()
+        {
+            EquationPreset preset = new EquationPreset(_equation.Text, _xMin.Text, _xMax.Text, _step.Text);
+            PresetLibrary.Items.Add(preset);
+            _presets.Items.Add(Describe(preset));
+        }
+
+        private void LoadPreset()
+        {
+            if (_presets.SelectedIndex < 0) return;
+            EquationPreset preset = PresetLibrary.Items[_presets.SelectedIndex];
+            _equation.Text = preset.Equation;
+            _xMin.Text = preset.XMin;
+            _xMax.Text = preset.XMax;
+            _step.Text = preset.Step;
+            Plot();
         }
 
         private void Plot()

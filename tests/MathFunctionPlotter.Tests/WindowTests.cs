@@ -40,6 +40,41 @@ namespace MathFunctionPlotter.Tests
             }
         }
 
+        [Theory]
+        [InlineData("derivativeButton", "x^3", 2, "6*x")]
+        [InlineData("antiderivativeButton", "sin(x^2)", 1, "No closed form was found")]
+        public void CalculusButtonsShowFormulaOrError(string button, string equation, int order, string result)
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Find<TextBox>(form, "equationBox").Text = equation;
+                Find<NumericUpDown>(form, "orderBox").Value = order;
+                Find<Button>(form, button).PerformClick();
+                Assert.StartsWith(result, Find<TextBox>(form, "resultBox").Text);
+            }
+        }
+
+        [Fact]
+        public void ChosenPresetRestoresItsFieldsAndPlots()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Plot(form, "x^2", "0", "2", "0.1");
+                Find<Button>(form, "savePresetButton").PerformClick();
+                Plot(form, "x", "-1", "1", "0.5");
+
+                ComboBox presets = Find<ComboBox>(form, "presetBox");
+                presets.SelectedIndex = presets.Items.Count - 1;
+                Assert.Equal("x^2", Find<TextBox>(form, "equationBox").Text);
+                Assert.Equal("0", Find<TextBox>(form, "xMinBox").Text);
+                Assert.Equal("2", Find<TextBox>(form, "xMaxBox").Text);
+                Assert.Equal("0.1", Find<TextBox>(form, "stepBox").Text);
+                Assert.Equal("Integral from 0 to 2: 2.6667", Find<Label>(form, "statusLabel").Text);
+            }
+        }
+
         [Fact]
         public void ToggleSwitchesThemeAndTheWindowFollows()
         {
