@@ -36,9 +36,12 @@ namespace MathFunctionPlotter.Engine
             // A number that prints as a fraction, such as 1/2 or the degree factor pi/180, binds
             // like a product, so as a base it reads (pi/180)^-1 and not pi/(180^-1).
             var num = e as NumExpr;
-            var text = new StringBuilder();
-            if (num != null) WriteNumber(text, num);
-            if (text.ToString().IndexOf('/') >= 0) return MulLevel;
+            if (num != null)
+            {
+                var text = new StringBuilder();
+                WriteNumber(text, num);
+                if (text.ToString().IndexOf('/') >= 0) return MulLevel;
+            }
             return AtomLevel;
         }
 
