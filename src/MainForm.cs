@@ -17,7 +17,6 @@ namespace MathFunctionPlotter
         // theme's accent.
         private static readonly Color ImaginaryColor = Color.FromArgb(234, 88, 12);
 
-        private readonly ThemeToggle _toggle;
         private readonly FlowLayoutPanel _inputs;
         private readonly TextBox _equation, _xMin, _xMax, _step;
         private readonly ComboBox _angleMode, _presets;
@@ -41,8 +40,8 @@ namespace MathFunctionPlotter
             MinimumSize = new Size(640, 420);
             StartPosition = FormStartPosition.CenterScreen;
 
-            _toggle = new ThemeToggle { Name = "themeToggle", Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            _toggle.Location = new Point(ClientSize.Width - _toggle.Width - 10, 8);
+            ThemeToggle toggle = new ThemeToggle { Name = "themeToggle", Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            toggle.Location = new Point(ClientSize.Width - toggle.Width - 10, 8);
 
             // The inputs wrap onto more rows when the window is narrow; the right padding keeps
             // them clear of the toggle.
@@ -51,7 +50,7 @@ namespace MathFunctionPlotter
                 Dock = DockStyle.Top,
                 AutoSize = true,
                 WrapContents = true,
-                Padding = new Padding(4, 4, _toggle.Width + 20, 4)
+                Padding = new Padding(4, 4, toggle.Width + 20, 4)
             };
             _equation = AddInput("f(x) =", new TextBox { Name = "equationBox", Text = "sin(x)", Width = 220 });
             _xMin = AddInput("XMin", new TextBox { Name = "xMinBox", Text = "-10", Width = 60 });
@@ -87,13 +86,13 @@ namespace MathFunctionPlotter
             _plot.Paint += OnPlotPaint;
             _plot.MouseMove += OnPlotMouseMove;
 
-            // Docked controls are laid out from the last added to the first, so the plot fills
-            // what the inputs and the status line leave.
+            // The toggle, added first, stays in front of the inputs. Docked controls are laid out
+            // from the last added to the first, so the plot fills what the inputs and the status
+            // line leave.
+            Controls.Add(toggle);
             Controls.Add(_plot);
             Controls.Add(_status);
             Controls.Add(_inputs);
-            Controls.Add(_toggle);
-            _toggle.BringToFront();
 
             ApplyTheme();
             ThemeManager.Changed += OnThemeChanged;
