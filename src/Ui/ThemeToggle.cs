@@ -79,6 +79,13 @@ namespace MathFunctionPlotter.Ui
             ThemeManager.Toggle();
         }
 
+        // Enter is claimed as an input key, so it reaches OnKeyDown rather than the form's accept
+        // button while the toggle has the focus.
+        protected override bool IsInputKey(Keys keyData)
+        {
+            return keyData == Keys.Return || base.IsInputKey(keyData);
+        }
+
         protected override void OnKeyDown(KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)

@@ -81,6 +81,12 @@ namespace MathFunctionPlotter.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
+                // Enter on the focused toggle is left to the toggle rather than taken by the Plot button.
+                ThemeToggle toggle = Find<ThemeToggle>(form, "themeToggle");
+                toggle.Focus();
+                Message enter = Message.Create(toggle.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr) Keys.Return, IntPtr.Zero);
+                Assert.False(toggle.PreProcessMessage(ref enter));
+
                 bool wasDark = ThemeManager.Current.IsDark;
                 int raised = 0;
                 EventHandler count = (s, e) => raised++;
