@@ -240,8 +240,8 @@ namespace MathFunctionPlotter.Engine
                     case "round": return (Func<double, double>)(x => Math.Round(u(x), MidpointRounding.AwayFromZero));
                     case "trunc": return (Func<double, double>)(x => Math.Truncate(u(x)));
                     case "sgn":
-                    // Math.Sign throws ArithmeticException for NaN input.
-                    case "sign":  return (Func<double, double>)(x => Math.Sign(u(x)));
+                    // Math.Sign throws ArithmeticException for NaN input, so NaN passes through.
+                    case "sign":  return (Func<double, double>)(x => { double s = u(x); return double.IsNaN(s) ? double.NaN : Math.Sign(s); });
                     default:      return (Func<double, double>)(x => double.NaN);
                 }
             }

@@ -447,7 +447,7 @@ namespace MathFunctionPlotter.Engine
                 switch (name)
                 {
                     case "abs": return new NumExpr(Math.Abs(v0));
-                    case "sgn": case "sign": return new NumExpr((double)Math.Sign(v0));
+                    case "sgn": case "sign": return new NumExpr(double.IsNaN(v0) ? double.NaN : Math.Sign(v0));
                     case "floor": return new NumExpr(Math.Floor(v0));
                     case "ceil": case "ceiling": return new NumExpr(Math.Ceiling(v0));
                     case "trunc": return new NumExpr(Math.Truncate(v0));

@@ -14,6 +14,7 @@ namespace MathFunctionPlotter.Tests
             Assert.True(parsed.Ok);
             Assert.False(parsed.UsesY || parsed.UsesI || parsed.IsConstant);
             Assert.Equal(15.0, parsed.Fn(3), 12);
+            Assert.True(double.IsNaN(Cas.Parse("sign(ln(x))", AngleMode.Radian).Fn(-1)));
         }
 
         [Fact]
