@@ -29,20 +29,24 @@ namespace MathFunctionPlotter.Engine
         /// <summary>
         /// The integrands currently being solved, innermost last.  Each level records
         /// the structural key of its integrand and the product u*v of the by-parts
-        /// move taken there.  A recursion that comes back to a recorded key is
-        /// solving an ancestor integral again; instead of recursing, TrySolveCycle
+        /// move taken there, or the constant a coefficient split took outside.  A
+        /// recursion that comes back to a recorded key is solving an ancestor
+        /// integral again; instead of recursing, TrySolveCycle
         /// solves for that integral algebraically from the recorded products.
         /// </summary>
         sealed class Chain
         {
             readonly List<string> _keys = new List<string>();
             readonly List<Expr> _products = new List<Expr>();
+            readonly List<Expr> _scales = new List<Expr>();
 
             public int Count { get { return _keys.Count; } }
-            public void Push(string key) { _keys.Add(key); _products.Add(null); }
-            public void Pop() { _keys.RemoveAt(_keys.Count - 1); _products.RemoveAt(_products.Count - 1); }
+            public void Push(string key) { _keys.Add(key); _products.Add(null); _scales.Add(null); }
+            public void Pop() { _keys.RemoveAt(_keys.Count - 1); _products.RemoveAt(_products.Count - 1); _scales.RemoveAt(_scales.Count - 1); }
             public void SetProduct(Expr product) { _products[_products.Count - 1] = product; }
+            public void SetScale(Expr scale) { _scales[_scales.Count - 1] = scale; }
             public Expr ProductAt(int index) { return _products[index]; }
+            public Expr ScaleAt(int index) { return _scales[index]; }
             public bool ContainsKey(string key) { return _keys.Contains(key); }
             public int IndexOfKey(string key) { return _keys.IndexOf(key); }
         }
@@ -98,6 +102,7 @@ namespace MathFunctionPlotter.Engine
                         // Splitting off the constants keeps keys such as 3·sin(x) and sin(x) from
                         // differing, so the table and the cycle detection both see the bare
                         // integrand.
+                        chain.SetScale(E.Mul(constants.ToArray()));
                         return E.Mul(E.Mul(constants.ToArray()), Go(rest, v, depth + 1, chain));
                     }
                 }
@@ -132,9 +137,10 @@ namespace MathFunctionPlotter.Engine
         /// Solving through the cycle.  Standing on the by-parts tail w, look for a
         /// summand c·(ancestor) with c a plain number and the ancestor on the chain.
         /// The by-parts products from that ancestor down to this level, with
-        /// alternating signs, give K; the ancestor integral I then satisfies
-        /// I·(1 − p·c) = K ± ∫rest, where p = ±1 is the sign the alternation leaves
-        /// on it.  The result at this level is u*v − c·I − ∫rest.
+        /// alternating signs and scaled by the constants split off between them, give
+        /// K; the ancestor integral I then satisfies I·(1 − p·c) = K + p·∫rest, where
+        /// p is the factor the alternation and the constants leave on it.  The result
+        /// at this level is u*v − c·I − ∫rest.
         /// </summary>
         static bool TrySolveCycle(Chain chain, Expr w, Expr productAtThisLevel,
             int depth, string v, out Expr solved)
@@ -174,15 +180,23 @@ namespace MathFunctionPlotter.Engine
 
             int top = chain.Count - 1;
             Expr kOriginal = null;
-            int sign = 1;
-            // The walk runs from the ancestor down to the current level with alternating signs.
-            // Every level in between must already have recorded its u*v; a level without one
+            double sign = 1;
+            // The walk runs from the ancestor down to the current level with alternating signs,
+            // and a coefficient split multiplies every level below it by its constant. Every
+            // other level in between must already have recorded its u*v; a level without one
             // breaks the chain and rejects the cycle.
             for (int i = anc; i <= top; i++)
             {
+                double scale;
+                if (chain.ScaleAt(i) != null)
+                {
+                    if (!chain.ScaleAt(i).IsNumeric(out scale)) return false;
+                    sign *= scale;
+                    continue;
+                }
                 Expr product = chain.ProductAt(i);
                 if (product == null) return false;
-                Expr contribution = sign > 0 ? product : E.Neg(product);
+                Expr contribution = E.Mul(new NumExpr(sign), product);
                 kOriginal = kOriginal == null ? contribution : E.Add(kOriginal, contribution);
                 sign = -sign;
             }
@@ -209,17 +223,17 @@ namespace MathFunctionPlotter.Engine
             }
 
             // Each by-parts level between the ancestor and this one flips the sign once, so with
-            // an even number of levels the ancestor returns with sign +1, and with an odd number
-            // it returns with sign −1. With one level (top == anc), p = −1; for ∫e^x·sin x this
-            // gives I·(1 + c) with c = −1 after two levels.
-            double preservation = Math.Pow(-1.0, top - anc + 1);
+            // an even number of levels and no constants the ancestor returns with sign +1, and
+            // with an odd number it returns with sign −1. With one level (top == anc), p = −1;
+            // for ∫e^x·sin x this gives I·(1 + c) with c = −1 after two levels. For ∫e^(2x)·sin x
+            // the split-off 1/2 between the two levels gives p = 1/2 and c = −1/2.
+            double preservation = sign;
             // When p·c is 1, the repeated integral cancels out of both sides and cannot be solved
             // for, so the cycle is rejected rather than divided by zero.
             double denominator = 1 - preservation * c;
             if (Math.Abs(denominator) < 1e-9 || double.IsNaN(denominator) || double.IsInfinity(denominator)) return false;
 
-            Expr signedRest;
-            if (Math.Abs(preservation + 1) < 1e-12) signedRest = E.Neg(restIntegral); else signedRest = restIntegral;
+            Expr signedRest = Simp.Simplify(E.Mul(new NumExpr(preservation), restIntegral));
 
             Expr numerator = ZeroExpr(signedRest) ? kOriginal : Simp.Simplify(E.Add(kOriginal, signedRest));
             Expr scaled = Simp.Simplify(E.Mul(numerator, new NumExpr(1.0 / denominator)));

@@ -59,6 +59,7 @@ namespace MathFunctionPlotter.Tests
         public void AntiderivativeOrReportsNoClosedForm()
         {
             Assert.Equal("x*e^x - e^x", Cas.Antiderivative("x*e^x", AngleMode.Radian, 1).Formula);
+            Assert.Equal("2*sin(x)*e^(2*x)/5 - cos(x)*e^(2*x)/5", Cas.Antiderivative("e^(2x)*sin(x)", AngleMode.Radian, 1).Formula);
             CalculusOutcome none = Cas.Antiderivative("sin(x^2)", AngleMode.Radian, 1);
             Assert.Null(none.Formula);
             Assert.StartsWith("No closed form was found", none.Error);
