@@ -401,9 +401,12 @@ namespace MathFunctionPlotter.Engine
                 if (Math.Abs(ev) < 1e-15) return NumExpr.One;
                 if (Math.Abs(ev - 1.0) < 1e-15) return b;
                 PowExpr inner = b as PowExpr;
-                // (a^m)^n becomes a^(m*n) only when neither exponent contains x.
+                // (a^m)^n becomes a^(m*n) only when neither exponent contains x. An even m hides
+                // the sign of a, so (x^2)^(1/2) becomes |x|, while (x^2)^2 stays x^4.
+                double m;
                 if (inner != null && !inner.Exponent.DependsOn("x") && !e.DependsOn("x"))
-                    return Core(E.Pow(inner.Base, E.Mul(inner.Exponent, e)));
+                    return Core(E.Pow(inner.Exponent.IsNumeric(out m) && m % 2 == 0 && m * ev % 2 != 0
+                        ? E.Call("abs", inner.Base) : inner.Base, E.Mul(inner.Exponent, e)));
             }
             if (bNum)
             {

@@ -20,6 +20,7 @@ namespace MathFunctionPlotter.Tests
             Assert.Equal("3/4", Simplified("1/2 + 1/4"));
             Assert.Equal("2 + 2*x", Simplified("2*(x + 1)"));
             Assert.Equal("|x|", Simplified("sqrt(x^2)"));
+            Assert.Equal("|x|", Simplified("(x^2)^(1/2)"));
             Assert.Equal("2*pi", Simplified("pi + pi"));
         }
 
