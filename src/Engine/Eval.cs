@@ -247,7 +247,7 @@ namespace MathFunctionPlotter.Engine
             }
 
             // ---- hyperbolic helpers ----------------------------------------
-            private static double Asinh(double v) { return Math.Log(v + Math.Sqrt(v * v + 1)); }
+            private static double Asinh(double v) { return v < 0 ? -Asinh(-v) : Math.Log(v + Math.Sqrt(v * v + 1)); }
             private static double Acosh(double v) { return v < 1.0 ? double.NaN : Math.Log(v + Math.Sqrt(v * v - 1)); }
             private static double Atanh(double v) { return Math.Abs(v) >= 1.0 ? double.NaN : 0.5 * Math.Log((1 + v) / (1 - v)); }
 

@@ -45,9 +45,9 @@ namespace MathFunctionPlotter.Engine
             if (m != null)
             {
                 // A leading numeric coefficient is negated in place, so -(3*x) becomes -3*x rather
-                // than -1*3*x.
+                // than -1*3*x. One with display text, such as pi, keeps it under a -1 factor.
                 var nm = m.Factors[0] as NumExpr;
-                if (nm != null)
+                if (nm != null && nm.Display == null)
                 {
                     var newF = new Expr[m.Factors.Length];
                     Array.Copy(m.Factors, newF, newF.Length);
