@@ -102,8 +102,9 @@ namespace MathFunctionPlotter.Engine
                         // Splitting off the constants keeps keys such as 3·sin(x) and sin(x) from
                         // differing, so the table and the cycle detection both see the bare
                         // integrand.
-                        chain.SetScale(E.Mul(constants.ToArray()));
-                        return E.Mul(E.Mul(constants.ToArray()), Go(rest, v, depth + 1, chain));
+                        Expr scale = E.Mul(constants.ToArray());
+                        chain.SetScale(scale);
+                        return E.Mul(scale, Go(rest, v, depth + 1, chain));
                     }
                 }
 
